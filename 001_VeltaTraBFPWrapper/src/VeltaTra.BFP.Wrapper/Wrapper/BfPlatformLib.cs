@@ -71,6 +71,16 @@ namespace BfPlatformLib
         /// </summary>
         /// <param name="log">出力ログ情報</param>
         /// <returns>タスク</returns>
+        public Task WriteLog(Dictionary<string, string> log)
+        {
+            return InternalBfPlatformLibrary.WriteLog(log, InternalBfPlatformLibrary.LogBaseDir);
+        }
+
+        /// <summary>
+        /// 機能ログ記録用インタフェイスを提供します。
+        /// </summary>
+        /// <param name="log">出力ログ情報</param>
+        /// <returns>タスク</returns>
         public Task WriteLog(Dictionary<string, string> log, string logDir)
         {
             return InternalBfPlatformLibrary.WriteLog(log, logDir);
