@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using BfLogger;
 using BfPlatformLib;
+using Newtonsoft.Json;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -26,6 +29,16 @@ namespace BfLogger.Tests
         }
 
         public string LogFile => Path.Combine(LogDir, "BfLog", "bflog.log");
+
+        public string[] LogLines()
+        {
+            return File.Exists(LogFile) ? File.ReadAllLines(LogFile) : new string[0];
+        }
+
+        public Dictionary<string, string> LastLog()
+        {
+            return JsonConvert.DeserializeObject<Dictionary<string, string>>(LogLines().Last());
+        }
 
         public void Dispose()
         {
