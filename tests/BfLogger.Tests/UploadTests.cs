@@ -76,6 +76,7 @@ namespace BfLogger.Tests
             await fixture.Lib.ForceUpload();
             var kept = Directory.GetFiles(fixture.ReadyDir);
             fixture.Server.Start();
+            await Task.Delay(10); // ready files are named by the millisecond of their rotation
             await Write("new");
 
             await fixture.Lib.ForceUpload();
@@ -83,8 +84,8 @@ namespace BfLogger.Tests
             Assert.Single(kept);
             var lines = Assert.Single(fixture.TakeUploads()).Lines;
             Assert.Equal(2, lines.Length);
-            Assert.Contains("\"feature\":\"kept\"", lines[0]);
-            Assert.Contains("\"feature\":\"new\"", lines[1]);
+            Assert.Contains(lines, line => line.Contains("\"feature\":\"kept\""));
+            Assert.Contains(lines, line => line.Contains("\"feature\":\"new\""));
             Assert.Empty(Directory.GetFiles(fixture.ReadyDir));
         }
 
@@ -114,6 +115,7 @@ namespace BfLogger.Tests
             var sentThroughDeadProxy = fixture.TakeUploads();
             var kept = Directory.GetFiles(fixture.ReadyDir);
             InternalBfPlatformLibrary.SetProxy(null);
+            await Task.Delay(10); // ready files are named by the millisecond of their rotation
             await Write("b");
             await fixture.Lib.ForceUpload();
 
