@@ -16,8 +16,8 @@ using Xunit;
 namespace BfLogger.Tests
 {
     /// <summary>
-    /// The library keeps its log file path and server URL for the life of the process,
-    /// so every test shares this one logger, log folder and server.
+    /// The library keeps its server URL for the life of the process, and its log folder
+    /// until another is given, so every test shares this one logger, log folder and server.
     /// </summary>
     public class LoggerFixture : IDisposable
     {
@@ -35,6 +35,7 @@ namespace BfLogger.Tests
             Lib = BDI.Resolve<IBfPlatformLib>();
             Lib.Initialize("test-client", 1000, 72, "TestApp", "1.0.0", BfConstParam.BFIRST_LOG_VERSION_100, url, LogDir);
             Lib.SetPermission(true);
+            Lib.ForceUpload().Wait(); // an app may send what its last run left before it writes
         }
 
         /// <summary>

@@ -39,8 +39,9 @@ namespace BfLogger.Tests
         {
             await Flush();
             await Write("a");
+            File.AppendAllText(fixture.LogFile, "\r\n");
             await Write("b");
-            var written = fixture.LogLines();
+            var written = fixture.LogLines().Where(line => line.Length > 0);
 
             await fixture.Lib.ForceUpload();
 

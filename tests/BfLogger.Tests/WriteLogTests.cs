@@ -46,9 +46,16 @@ namespace BfLogger.Tests
         public async Task WriteLogIntoGivenDirectoryKeepsCallersTrackId()
         {
             var lib = (BfPlatformLibrary)fixture.Lib;
+            var otherDir = fixture.LogDir + "-other";
+            var before = fixture.LogLines().Length;
 
+            await lib.WriteLog(new Dictionary<string, string> { { "feature", "other" } }, otherDir);
+            var otherLines = File.ReadAllLines(Path.Combine(otherDir, "BfLog", "bflog.log"));
+            Directory.Delete(otherDir, true);
             await lib.WriteLog(new Dictionary<string, string> { { "common.trackId", "my-track" } }, fixture.LogDir);
 
+            Assert.Contains("\"feature\":\"other\"", Assert.Single(otherLines));
+            Assert.Equal(before + 1, fixture.LogLines().Length);
             var log = fixture.LastLog();
             Assert.Equal("my-track", log["common.trackId"]);
             Assert.Equal("JP", log["common.terminal.country"]);

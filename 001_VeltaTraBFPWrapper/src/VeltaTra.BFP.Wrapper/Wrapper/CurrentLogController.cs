@@ -20,7 +20,7 @@ namespace BfPlatformLib
         /// <returns>保存先ディレクトリパス</returns>
         private static string getLogDir()
         {
-            string dir = Path.Combine(_selectedLogDir, "BfLog");
+            string dir = Path.Combine(_selectedLogDir ?? InternalBfPlatformLibrary.LogBaseDir, "BfLog");
             if (!Directory.Exists(dir))
             {
                 Directory.CreateDirectory(dir);
@@ -35,6 +35,7 @@ namespace BfPlatformLib
         private static void SetLogDir(string logDir)
         {
             _selectedLogDir = logDir;
+            TargetFilePath = "";
         }
 
         /// <summary>

@@ -137,7 +137,7 @@ namespace BfPlatformLib
                         ipAddr = "Unknown";
                     }
                     string line;
-                    while (!string.IsNullOrEmpty(line = sr.ReadLine()))
+                    while ((line = sr.ReadLine()) != null)
                     {
                         sw.WriteLine(line.Replace("___IPADDRESS_FOR_REPLACE___", ipAddr));
                         sw.Flush();
