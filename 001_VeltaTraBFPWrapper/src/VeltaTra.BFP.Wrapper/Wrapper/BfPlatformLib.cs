@@ -31,7 +31,7 @@ namespace BfPlatformLib
         /// <param name="deviceSerialNo">デバイス：シリアル番号</param>
         public void SetDeviceValue(string deviceName = "", string deviceSerialNo = "")
         {
-            SystemValues.DeviceValueChanger(deviceName, deviceSerialNo);
+            SystemValues.SetDeviceValue(deviceName, deviceSerialNo);
         }
 
         /// <summary>
@@ -64,7 +64,7 @@ namespace BfPlatformLib
         /// <param name="deviceSerialNo">デバイス：シリアル番号</param>
         public void SetUserValue(string appLaunchMode = "normal", string appUserStatus = "--------", string deviceName = "", string deviceSerialNo = "")
         {
-            SystemValues.UserValueInjector(appLaunchMode, appUserStatus, deviceName, deviceSerialNo);
+            SystemValues.SetUserValue(appLaunchMode, appUserStatus, deviceName, deviceSerialNo);
         }
         /// <summary>
         /// 機能ログ記録用インタフェイスを提供します。

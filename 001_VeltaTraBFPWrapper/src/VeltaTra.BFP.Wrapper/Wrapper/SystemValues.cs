@@ -54,7 +54,7 @@ namespace BfPlatformLib
         /// <param name="appUserStatus">アプリケーションユーザ属性</param>
         /// <param name="deviceName">デバイス名</param>
         /// <param name="deviceSerialNo">デバイスシリアル番号</param>
-        public static void UserValueInjector(string appLaunchMode = "normal", string appUserStatus = "--------", string deviceName = "", string deviceSerialNo = "")
+        public static void SetUserValue(string appLaunchMode = "normal", string appUserStatus = "--------", string deviceName = "", string deviceSerialNo = "")
         {
             DeviceName = deviceName;
             DeviceSerialNo = deviceSerialNo;
@@ -98,7 +98,7 @@ namespace BfPlatformLib
         /// </summary>
         /// <param name="deviceName">機種名</param>
         /// <param name="deviceSerialNo">シリアル番号</param>
-        public static void DeviceValueChanger(string deviceName = "", string deviceSerialNo = "")
+        public static void SetDeviceValue(string deviceName = "", string deviceSerialNo = "")
         {
             DeviceName = deviceName;
             DeviceSerialNo = deviceSerialNo;
