@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Resources;
 using System.Threading.Tasks;
 
 namespace BfLogger

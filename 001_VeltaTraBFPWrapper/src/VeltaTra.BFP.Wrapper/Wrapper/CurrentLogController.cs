@@ -76,7 +76,7 @@ namespace BfPlatformLib
         /// <param name="line">出力文字列</param>
         private static void WriteLines(string line)
         {
-            File.AppendAllText(GetTargetFilePath(), (line + "\r\n"), utf8_no_bom);
+            File.AppendAllText(GetTargetFilePath(), line + "\r\n", utf8_no_bom);
         }
 
         /// <summary>

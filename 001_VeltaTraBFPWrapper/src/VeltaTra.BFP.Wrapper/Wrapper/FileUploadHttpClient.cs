@@ -99,7 +99,7 @@ namespace BfPlatformLib
             {
                 request.ContentLength = body.Length + terminate.Length + stream.Length;
 
-                using (var reqStream = (Stream)request.GetRequestStream())
+                using (var reqStream = request.GetRequestStream())
                 {
                     byte[] buffer = new byte[1024];
                     int bytesRead = 0;

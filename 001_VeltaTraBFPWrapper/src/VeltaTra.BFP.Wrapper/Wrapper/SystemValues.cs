@@ -116,13 +116,13 @@ namespace BfPlatformLib
             // 国コード
             log["common.terminal.country"] = GetCurrentRegionTwoLetterISORegionName(null);
             // システム言語(ユーザ)
-            log["common.terminal.language"] = System.Globalization.CultureInfo.CurrentCulture.TwoLetterISOLanguageName;
+            log["common.terminal.language"] = CultureInfo.CurrentCulture.TwoLetterISOLanguageName;
             // グローバルIP
             // サーバー側でremote_addrを追加するため仮置き(実際の値はuploadの方で置換)
             log["common.terminal.ipAddress"] = "___IPADDRESS_FOR_REPLACE___";
 
             // OS名称 APIでOS name を取得する方法は無さそうなので、OS名称に仮置きしておく
-            log["common.terminal.os"] = Environment.OSVersion.Platform.ToString(); ;
+            log["common.terminal.os"] = Environment.OSVersion.Platform.ToString();
             // OSバージョン
             // System.Environment.OSVersion のリターンは wine(Linux) でバージョン取得が 6.2.9200.0 と誤認をするため,
             // winbase.h を元に作成した構造体を RtlGetVersion で取得することとした
@@ -154,7 +154,7 @@ namespace BfPlatformLib
 
             // トラッキング開始日時
             CultureInfo ci = CultureInfo.InvariantCulture;
-            log["common.loggedAt"] = (DateTime.UtcNow).ToString("yyyy/MM/dd HH:mm:ss", ci);
+            log["common.loggedAt"] = DateTime.UtcNow.ToString("yyyy/MM/dd HH:mm:ss", ci);
 
             // ログのバージョン パーサが切り替わる場合はここを見て処理を分ける
             log["common.logVersion"] = InternalBfPlatformLibrary.LogVersion;

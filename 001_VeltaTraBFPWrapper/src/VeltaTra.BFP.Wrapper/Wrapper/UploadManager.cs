@@ -22,7 +22,7 @@ namespace BfPlatformLib
             try
             {
                 initUrl();
-                HttpWebRequest request = (HttpWebRequest)WebRequest.Create((url + "ping/"));
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url + "ping/");
                 if (InternalBfPlatformLibrary.Proxy != null)
                 {
                     request.Proxy = InternalBfPlatformLibrary.Proxy; // プロキシを使用する場合は設定
@@ -67,7 +67,7 @@ namespace BfPlatformLib
                     return false;
                 }
 
-                FileUploadHttpClient http = new FileUploadHttpClient((url + "file/"));
+                FileUploadHttpClient http = new FileUploadHttpClient(url + "file/");
                 http.AddText("clientId", clientId);
                 http.SetFile("file", zipFile);
                 HttpStatusCode result = http.Send();
